@@ -94,7 +94,7 @@ namespace UnityEngine
         Mouse0,
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
