@@ -29,7 +29,7 @@ namespace BeetleballGoalSpeedometer.Tests
                 key Escape
                 screen
                 """);
-            string[] screens = run.Output.Split(": screen");
+            string[] screens = run.Screens;
 
             Assert.Contains("cursor: lockState=None visible=True", screens[1]);
             foreach (string text in new[] { "label \"Fastest Goals\"", "button \"Lobby\"", "button \"Ingame\"", "button \"Ingame vs you\"", "button \"Teammates\"", "button \"Settings\"",
@@ -58,7 +58,7 @@ namespace BeetleballGoalSpeedometer.Tests
                 click Clear all
                 screen
                 """);
-            string[] screens = run.Output.Split(": screen");
+            string[] screens = run.Screens;
 
             Assert.Contains("label \"Goals in this category: 1\"", screens[1]);
             Assert.Contains("label \"Last 5 average:\" RGBA(1.000, 1.000, 1.000, 1.000) font=Fredoka-Regular\n  label \"20.00 cm/s\"", screens[1]);
@@ -118,7 +118,7 @@ namespace BeetleballGoalSpeedometer.Tests
                 key Escape
                 screen
                 """);
-            string[] screens = run.Output.Split(": screen");
+            string[] screens = run.Screens;
 
             Assert.Contains("label \"Current: ping + 45 ms\"", screens[1]);
             Assert.Contains("label \"Current: ping + 7 ms\"", screens[2]);
@@ -146,7 +146,7 @@ namespace BeetleballGoalSpeedometer.Tests
                 click Reset 300
                 screen
                 """);
-            string[] screens = run.Output.Split(": screen");
+            string[] screens = run.Screens;
 
             Assert.Contains("label \"Current: ping + 290 ms\"", screens[1]);
             Assert.Contains("label \"Buffer information\"", screens[2]);
@@ -175,7 +175,7 @@ namespace BeetleballGoalSpeedometer.Tests
                 key F11
                 screen
                 """);
-            string[] screens = run.Output.Split(": screen");
+            string[] screens = run.Screens;
 
             Assert.Contains("[Speedometer] Fastest Goals menu key changed to F11", run.Output);
             Assert.DoesNotContain("changed to K", run.Output);

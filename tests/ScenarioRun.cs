@@ -10,6 +10,8 @@ namespace BeetleballGoalSpeedometer.Tests
     internal sealed class ScenarioRun
     {
         public string Output { get; private set; }
+        // What each `screen` line printed: Screens[1] is the first, Screens[0] all before it.
+        public string[] Screens => Output.Split(": screen");
         public string Stats { get; private set; }
         public string Preferences { get; private set; }
 
