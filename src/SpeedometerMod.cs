@@ -232,7 +232,7 @@ namespace BeetleballGoalSpeedometer
             }
 
             LastGoalSpeed = speed;
-            DisplayTimer = MinimumLoggedGoalSpeed;
+            DisplayTimer = 10.0f;
             bool spectatingSpeedometer = IsLocalSpectator();
             GoalCategory category = DetermineLiveGoalCategory(goal, lastTouchedBluePlayerClientId, lastTouchedRedPlayerClientId);
             bool meetsMinimum = speed >= MinimumLoggedGoalSpeed;
@@ -325,7 +325,7 @@ namespace BeetleballGoalSpeedometer
                 LastGoalPingMs = pingMs;
                 LastGoalWindowMs = windowMs;
                 LastGoalSpeed = speed;
-                DisplayTimer = MinimumLoggedGoalSpeed;
+                DisplayTimer = 10.0f;
                 MelonLogger.Msg("[Speedometer] Replay goal speed=" + speed.ToString("F2") + " cm/s; replayBall=" + replayBallId + "; logged=false; recordedPing=" + pingMs + "ms; window=" + windowMs + "ms");
             }
             catch (System.Exception ex)
