@@ -233,10 +233,10 @@ namespace BeetleballGoalSpeedometer
 
             LastGoalSpeed = speed;
             DisplayTimer = 10.0f;
-            bool spectatingSpeedometer = IsLocalSpectator();
+            bool localIsSpectator = IsLocalSpectator();
             GoalCategory category = DetermineLiveGoalCategory(goal, lastTouchedBluePlayerClientId, lastTouchedRedPlayerClientId);
             bool meetsMinimum = speed >= MinimumLoggedGoalSpeed;
-            bool shouldLog = !spectatingSpeedometer && meetsMinimum;
+            bool shouldLog = !localIsSpectator && meetsMinimum;
             if (shouldLog) RecordGoalSpeed(speed, category);
             MelonLogger.Msg("[Speedometer] Goal speed=" + speed.ToString("F2") + " cm/s; ball=" + bestBallId + "; category=" + category +
                 "; logged=" + shouldLog + (meetsMinimum ? "" : "; reason=below-10cm/s") + "; nearbyBalls=" + nearbyBallSamples + "; ping=" + pingMs + "ms; window=" + windowMs + "ms");
@@ -747,20 +747,20 @@ namespace BeetleballGoalSpeedometer
             Rect rect = new Rect(20f, y, 500f, 100f);
             string text = LastGoalSpeed.ToString("F2") + " cm/s";
 
-            Color oldColour = GUI.color;
+            Color oldColor = GUI.color;
             GUI.color = new Color(0.0f, 0.0f, 0.0f, alpha * 0.9f);
-            for (int x = -2; x <= 2; x += 2)
+            for (int xOffset = -2; xOffset <= 2; xOffset += 2)
             {
                 for (int yOffset = -2; yOffset <= 2; yOffset += 2)
                 {
-                    if (x == 0 && yOffset == 0) continue;
-                    GUI.Label(new Rect(rect.x + x, rect.y + yOffset, rect.width, rect.height), text, _speedStyle);
+                    if (xOffset == 0 && yOffset == 0) continue;
+                    GUI.Label(new Rect(rect.x + xOffset, rect.y + yOffset, rect.width, rect.height), text, _speedStyle);
                 }
             }
             Color speedColor = GetSpeedColor(LastGoalSpeed);
             GUI.color = new Color(speedColor.r, speedColor.g, speedColor.b, alpha);
             GUI.Label(rect, text, _speedStyle);
-            GUI.color = oldColour;
+            GUI.color = oldColor;
         }
 
 
@@ -870,11 +870,11 @@ namespace BeetleballGoalSpeedometer
                     int recencyRank = GetRecencyRank(currentRecords, goal);
                     if (recencyRank < 10)
                     {
-                        Color oldIndicatorColour = GUI.color;
+                        Color oldIndicatorColor = GUI.color;
                         float opacity = 1.0f - recencyRank * 0.09f;
                         GUI.color = new Color(1.0f, 1.0f, 1.0f, opacity);
                         GUI.Label(new Rect(left + 58f, y, 24f, 34f), "●", _coloredSpeedStyle);
-                        GUI.color = oldIndicatorColour;
+                        GUI.color = oldIndicatorColor;
                     }
                     DrawColoredSpeed(new Rect(left + 94f, y, width - 184f, 34f), goal.Speed, goal.Speed.ToString("F2") + " cm/s");
                     if (GUI.Button(new Rect(_statsRect.xMax - 86f, y + 1f, 32f, 30f), "X")) { DeleteGoalAt(index); break; }
@@ -930,11 +930,11 @@ namespace BeetleballGoalSpeedometer
 
         private static void DrawColoredSpeed(Rect rect, float speed, string text)
         {
-            Color oldColour = GUI.color;
+            Color oldColor = GUI.color;
             Color speedColor = GetSpeedColor(speed);
-            GUI.color = new Color(speedColor.r, speedColor.g, speedColor.b, oldColour.a);
+            GUI.color = new Color(speedColor.r, speedColor.g, speedColor.b, oldColor.a);
             GUI.Label(rect, text, _coloredSpeedStyle);
-            GUI.color = oldColour;
+            GUI.color = oldColor;
         }
 
         private static int GetRecencyRank(List<GoalSpeedRecord> records, GoalSpeedRecord target)
@@ -973,10 +973,10 @@ namespace BeetleballGoalSpeedometer
 
             // A dark box marks the editable entry.
             Rect entryRect = new Rect(x, y, 132f, 38f);
-            Color oldColour = GUI.color;
+            Color oldColor = GUI.color;
             GUI.color = new Color(0.12f, 0.20f, 0.29f, 1f);
             GUI.Box(entryRect, string.Empty);
-            GUI.color = oldColour;
+            GUI.color = oldColor;
             bool showCaret = _editingBuffer && Mathf.FloorToInt(Time.realtimeSinceStartup * 2f) % 2 == 0;
             string displayedText = _bufferText + (showCaret ? "|" : string.Empty);
             GUI.Label(new Rect(entryRect.x + 6f, entryRect.y + 3f, entryRect.width - 12f, entryRect.height - 6f), displayedText, _inputStyle);
@@ -1080,7 +1080,7 @@ namespace BeetleballGoalSpeedometer
                 {
                     Instance._statsKey.Value = candidate;
                     try { Instance._preferences?.SaveToFile(false); } catch { }
-                    MelonLoader.MelonLogger.Msg("[Speedometer] Fastest Goals menu key changed to " + candidate);
+                    MelonLogger.Msg("[Speedometer] Fastest Goals menu key changed to " + candidate);
                 }
                 _rebindingMenuKey = false;
                 return;
